@@ -766,7 +766,7 @@ namespace CortexManager
             // A fingerprint that matches a stored one is accepted without any dialog. Only unknown
             // or changed keys reach the UI.
             HostKeyVerdict verdict = knownHosts.Check(host, fingerprint);
-            if (verdict == HostKeyVerdict.Matches)
+            if (verdict == HostKeyVerdict.Known)
                 return true;
 
             // Connect runs the SSH handshake inside Task.Run, so this callback arrives on a worker

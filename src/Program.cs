@@ -28,7 +28,7 @@ namespace CortexManager
 
             // Without this the window is drawn for 96 DPI and Windows scales
             // every pixel, which is where the smeared text comes from.
-            if (Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -44,7 +44,7 @@ namespace CortexManager
         private static int SelfTest(string host)
         {
             // -1 attaches to the parent process's console.
-            AttachConsole(-1);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) AttachConsole(-1);
             // Starts output on a fresh line after the shell's prompt.
             Console.WriteLine();
             try
