@@ -134,13 +134,13 @@ public sealed class Installer {
         // The access point needs dnsmasq-base to hand out leases and iptables
         // to masquerade.
         log.Info("Setting up the Wi-Fi hotspot");
-        // These packages are only checked and reported; nothing in this loop installs them.
         string[] needed = new string[] { "dnsmasq-base", "iptables" };
         foreach (string pkg in needed) {
             bool has = ShOk("dpkg-query -W -f='${Status}' " + pkg
                             + " 2>/dev/null | grep -q 'ok installed'", ct);
             if (!has) {
                 log.Write("  installing " + pkg + "\n");
+                Sh(Sudo + "env DEBIAN_FRONTEND=noninteractive apt-get install -y " + pkg, ct);
             }
         }
         // An adapter without AP mode brings the hotspot up and tears it down
