@@ -25,7 +25,7 @@ function Fail([string] $message) {
 
 try {
     Write-Output 'Stopping a running Cortex server'
-    cmd /c "schtasks /End /TN `"$TaskName`" >nul 2>&1"
+    $null = schtasks /End /TN $TaskName 2>&1
     Stop-Process -Name main -Force -ErrorAction SilentlyContinue
     Start-Sleep -Seconds 1
 
@@ -53,7 +53,7 @@ try {
     }
 
     Write-Output "Allowing TCP port $Port through the firewall"
-    cmd /c "netsh advfirewall firewall delete rule name=`"$TaskName`" >nul 2>&1"
+    $null = netsh advfirewall firewall delete rule name="$TaskName" 2>&1
     netsh advfirewall firewall add rule name="$TaskName" dir=in action=allow protocol=TCP localport=$Port | Out-Null
     if ($LASTEXITCODE -ne 0) { Fail "netsh could not add the firewall rule" }
 
