@@ -33,8 +33,8 @@ namespace CortexManager
         private SshClient ssh;
         private string linuxInstallDir;
         /// <summary>
-        /// Called with host, key type and "SHA256:&lt;fingerprint&gt;". When it is null, the trust
-        /// decision is left to the library default.
+        /// Called with host, key type and "SHA256:&lt;fingerprint&gt;". When it is null, no key is
+        /// trusted.
         /// </summary>
         public Func<string, string, string, bool> HostKeyCheck;
 
@@ -65,8 +65,7 @@ namespace CortexManager
 
         private void OnHostKey(object sender, HostKeyEventArgs e)
         {
-            if (HostKeyCheck == null) return;
-            e.CanTrust = HostKeyCheck(Host, e.HostKeyName, "SHA256:" + e.FingerPrintSHA256);
+            e.CanTrust = HostKeyCheck != null && HostKeyCheck(Host, e.HostKeyName, "SHA256:" + e.FingerPrintSHA256);
         }
 
         public void Connect()
@@ -76,7 +75,8 @@ namespace CortexManager
             client.KeepAliveInterval = TimeSpan.FromSeconds(20);
             // ssh is only assigned after Connect succeeds, so IsConnected stays false when the
             // connection fails.
-            client.Connect();
+            try { client.Connect(); }
+            catch { client.Dispose(); throw; }
             ssh = client;
             // Stale paths must not leak between devices: a Linux box's install dir means
             // nothing for a Windows one.
@@ -270,8 +270,10 @@ namespace CortexManager
             shell.Closed += delegate { shellOpen = false; FailPending("the shell closed"); };
             Task.Run(new Action(ReadLoop));
             // No echo and no prompt at all: every command says where it ended up with a
-            // marker line, so nothing has to be scraped out of a prompt string.
-            var init = ShellRun("stty -echo 2>/dev/null; PS1=''; PROMPT_COMMAND=''; export TERM=dumb");
+            // marker line, so nothing has to be scraped out of a prompt string. With SIGINT
+            // trapped, the shell does not drop the rest of a line whose command Ctrl-C ends, so
+            // the marker still comes.
+            var init = ShellRun("stty -echo 2>/dev/null; PS1=''; PROMPT_COMMAND=''; export TERM=dumb; trap : INT");
             // Waits at most 10 seconds for setup and then goes on regardless.
             init.Wait(TimeSpan.FromSeconds(10));
         }

@@ -239,11 +239,12 @@ public sealed class Installer {
         }
 
         log.Info("Applying the bundle");
-        // The & runs del whatever the import's result; the exit code returned is that of the whole
-        // cmd line.
+        // The staging copy is deleted whatever the import's result; a failed import deletes it
+        // and exits with 1, so the cmd line fails.
         int rcw = session.RunStreaming(
-            '"' + WindowsDir + "\\main.exe\" --import-bundle "
-            + "\"C:\\Windows\\Temp\\cortex-bundle.json\" --work-dir \"" + WindowsDir + "\" & "
+            "(\"" + WindowsDir + "\\main.exe\" --import-bundle "
+            + "\"C:\\Windows\\Temp\\cortex-bundle.json\" --work-dir \"" + WindowsDir + "\" "
+            + "|| (del /Q \"C:\\Windows\\Temp\\cortex-bundle.json\" & exit 1)) & "
             + "del /Q \"C:\\Windows\\Temp\\cortex-bundle.json\"",
             null, log, ct);
         // Checked before the exit code so a cancelled run is reported as a cancellation, not as a

@@ -17,6 +17,8 @@ namespace CortexManager
         /// Host names match case-insensitively, so "Device" and "device" share one entry.
         /// </summary>
         private readonly Dictionary<string, string> entries = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The file exists but could not be read, so entries may lack hosts it lists.</summary>
+        private readonly bool unreadable;
 
         public KnownHosts()
         {
@@ -32,17 +34,17 @@ namespace CortexManager
                         if (parts.Length == 2) entries[parts[0]] = parts[1];
                     }
             }
-            catch { }
+            catch { unreadable = true; }
         }
 
         /// <summary>
-        /// Changed means the host is listed under a different fingerprint; callers must keep this
-        /// distinct from Unknown.
+        /// Changed means the host is listed under a different fingerprint, or may be, while the
+        /// file cannot be read; callers must keep this distinct from Unknown.
         /// </summary>
         public HostKeyVerdict Check(string host, string fingerprint)
         {
             string known;
-            if (!entries.TryGetValue(host, out known)) return HostKeyVerdict.Unknown;
+            if (!entries.TryGetValue(host, out known)) return unreadable ? HostKeyVerdict.Changed : HostKeyVerdict.Unknown;
             return known == fingerprint ? HostKeyVerdict.Known : HostKeyVerdict.Changed;
         }
 
@@ -54,8 +56,10 @@ namespace CortexManager
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                // The whole file is rewritten from memory, so lines dropped at load are lost.
-                File.WriteAllLines(path, entries.Select(e => e.Key + " " + e.Value).ToArray());
+                // The whole file is rewritten from memory, so lines dropped at load are lost. A file
+                // that could not be read is appended to instead; its last line for a host wins.
+                if (unreadable) File.AppendAllLines(path, new[] { host + " " + fingerprint });
+                else File.WriteAllLines(path, entries.Select(e => e.Key + " " + e.Value).ToArray());
             }
             catch { }
         }

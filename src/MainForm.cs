@@ -680,6 +680,8 @@ namespace CortexManager
 
         private async Task Connect()
         {
+            // A second Connect while one is still in progress is dropped, like a second operation.
+            if (busy) return;
             string host = txtHost.Text.Trim();
             string user = txtUser.Text.Trim();
             if (host.Length == 0) { MessageBox.Show(this, "Enter the device address, or scan for it.", "Connect", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
@@ -1596,6 +1598,7 @@ namespace CortexManager
             lvFound.Enabled = !connected;
             btnInstall.Enabled = btnUninstall.Enabled = btnBrowse.Enabled = cmbPayload.Enabled = connected;
             btnApply.Enabled = btnRefresh.Enabled = btnOpenWeb.Enabled = connected;
+            btnLoadProfiles.Enabled = btnExportBundle.Enabled = btnImportBundle.Enabled = connected;
             btnSend.Enabled = txtInput.Enabled = connected;
             autoTimer.Enabled = connected && chkAutoRefresh.Checked;
 

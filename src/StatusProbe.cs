@@ -63,9 +63,9 @@ namespace CortexManager
             script.Append("echo RESTARTS=$(systemctl show cortex.service -p NRestarts --value 2>/dev/null); ");
             script.Append("echo UPTIME=$(uptime -p 2>/dev/null); ");
             script.Append("echo HCI=$(hciconfig 2>/dev/null | grep -c 'UP RUNNING'); ");
-            // sudo -n never prompts, so without passwordless sudo the grep fails and "unknown" is
-            // echoed instead of hanging the session.
-            script.Append("echo CONFIGURED=$(sudo -n grep -c pbkdf2 " + dir + "/auth.json 2>/dev/null || echo unknown); ");
+            // sudo -n never prompts, so without passwordless sudo the grep prints nothing and
+            // "unknown" is echoed instead of hanging the session. A count of 0 is passed on.
+            script.Append("echo CONFIGURED=$(sudo -n grep -c pbkdf2 " + dir + "/auth.json 2>/dev/null | grep . || echo unknown); ");
             // Ports come out as a trailing-comma list such as "22,80,8080,"; the Listening row
             // trims the final comma.
             script.Append("echo LISTEN=$( (ss -ltn 2>/dev/null || netstat -ltn 2>/dev/null) | grep -oE ':[0-9]+ ' | tr -d ': ' | sort -un | tr '\\n' ',' )");
@@ -201,18 +201,18 @@ namespace CortexManager
                 running ? Health.Good : Health.Bad));
 
             CommandResult fw = s.Run("netsh advfirewall firewall show rule name=\"Cortex Server\"");
-            // Needs both success and the word "Enabled" in the rule listing; either missing counts
-            // as no rule.
-            bool fwPresent = fw.Ok && fw.Output.IndexOf("Enabled", StringComparison.OrdinalIgnoreCase) >= 0;
+            // Needs both success and "Enabled: Yes" in the rule listing; either missing counts as
+            // no rule.
+            bool fwPresent = fw.Ok && Regex.IsMatch(fw.Output, @"Enabled:\s*Yes", RegexOptions.IgnoreCase);
             status.Rows.Add(new StatusRow("Firewall rule", fwPresent ? "present" : "missing",
                 fwPresent ? "" : "other machines cannot reach the web UI",
                 fwPresent ? Health.Good : Health.Warn));
 
-            CommandResult auth = s.Run("type \"" + WindowsDir + "\\auth.json\" | find /c \"pbkdf2\"");
+            CommandResult auth = s.Run("find /c \"pbkdf2\" < \"" + WindowsDir + "\\auth.json\"");
             int pbkdf2Lines;
-            // find /c prints a count of matching lines; non-numeric output, such as a read
-            // failure, gives "unknown".
-            if (!auth.Ok || !int.TryParse(auth.Output.Trim(), out pbkdf2Lines))
+            // find /c prints a count of matching lines and fails when it is 0; non-numeric output,
+            // such as a read failure, gives "unknown".
+            if (!int.TryParse(auth.Output.Trim(), out pbkdf2Lines))
             {
                 status.Rows.Add(new StatusRow("Admin account", "unknown", "", Health.Neutral));
             }
@@ -267,7 +267,7 @@ namespace CortexManager
                 HttpWebResponse error = ex.Response as HttpWebResponse;
                 // A non-2xx reply still proves something is listening, so its status code is shown
                 // instead of "unreachable".
-                if (error != null) return "HTTP " + (int)error.StatusCode;
+                if (error != null) using (error) return "HTTP " + (int)error.StatusCode;
                 return "unreachable";
             }
             catch

@@ -47,6 +47,8 @@ namespace CortexManager.Tests
                 refused.HostKeyCheck = (host, algorithm, fingerprint) => false;
                 Assert.ThrowsAny<Exception>(() => refused.Connect());
                 Assert.False(refused.IsConnected);
+                refused.HostKeyCheck = null;
+                Assert.ThrowsAny<Exception>(() => refused.Connect());
             }
 
             using (var wrong = new DeviceSession(StandInDevice.Host, StandInDevice.User, "not-the-password"))
@@ -102,6 +104,13 @@ namespace CortexManager.Tests
                 Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
                 Assert.Equal(7, run.Result.ExitCode);
                 Assert.Contains("(sudo password sent)", log.Text);
+
+                var interrupted = session.ShellRun("sleep 30");
+                Thread.Sleep(500);
+                session.Interrupt();
+                Assert.True(interrupted.Wait(TimeSpan.FromSeconds(5)));
+                Assert.False(interrupted.Result.Ok);
+                Assert.True(session.ShellRun("true").Wait(TimeSpan.FromSeconds(5)));
             }
         }
     }

@@ -58,6 +58,16 @@ namespace CortexManager.Tests
                 Assert.Contains(status.Rows, r => r.Component == "Cortex package" && r.State == "version 1.0.0");
                 Assert.Contains(status.Rows, r => r.Component == "Cortex server (cortex.service)" && r.State == "active");
                 Assert.True(status.WebOnline);
+
+                // With sudo that asks no password, the probe counts the passwords in auth.json.
+                StandInDevice.Sudo(session, "sh -c \"echo '" + StandInDevice.User + " ALL=(root) NOPASSWD: /usr/bin/grep' > /etc/sudoers.d/cortex-test\"");
+                try
+                {
+                    Assert.Contains(StatusProbe.Probe(session, 8000).Rows, r => r.Component == "Admin account" && r.State == "password set");
+                    StandInDevice.Sudo(session, "sed -i /pbkdf2/d /opt/cortex/auth.json");
+                    Assert.Contains(StatusProbe.Probe(session, 8000).Rows, r => r.Component == "Admin account" && r.State == "NO PASSWORD SET");
+                }
+                finally { StandInDevice.Sudo(session, "rm -f /etc/sudoers.d/cortex-test"); }
             }
         }
 

@@ -60,6 +60,17 @@ namespace CortexManager.Tests
             Assert.Equal(HostKeyVerdict.Known, hosts.Check("known-hosts-test", "SHA256:first"));
             Assert.Equal(HostKeyVerdict.Changed, hosts.Check("known-hosts-test", "SHA256:other"));
             Assert.Equal(HostKeyVerdict.Known, new KnownHosts().Check("known-hosts-test", "SHA256:first"));
+
+            // A file that is there but cannot be read is not taken for an empty one.
+            KnownHosts unread;
+            using (new FileStream(Path.Combine(LocalSettings.Folder, "known_hosts"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                unread = new KnownHosts();
+                Assert.Equal(HostKeyVerdict.Changed, unread.Check("known-hosts-test", "SHA256:other"));
+            }
+            unread.Trust("another-host", "SHA256:second");
+            Assert.Equal(HostKeyVerdict.Known, new KnownHosts().Check("known-hosts-test", "SHA256:first"));
+            Assert.Equal(HostKeyVerdict.Known, new KnownHosts().Check("another-host", "SHA256:second"));
         }
 
         [Fact]
