@@ -141,11 +141,11 @@ namespace CortexManager
                 };
                 using (var arp = Process.Start(info))
                 {
-                    var out_ = arp.StandardOutput.ReadToEnd();
+                    var output = arp.StandardOutput.ReadToEnd();
                     // Output is read to the end before waiting, so a full pipe cannot stall the
                     // child; the wait is capped at 3 seconds.
                     arp.WaitForExit(3000);
-                    foreach (Match m in Regex.Matches(out_,
+                    foreach (Match m in Regex.Matches(output,
                         @"^\s*(\d+\.\d+\.\d+\.\d+)\s+[0-9a-f-]{17}\s+(dynamic|static)",
                         RegexOptions.Multiline | RegexOptions.IgnoreCase))
                     {

@@ -349,10 +349,10 @@ namespace CortexManager
                 // Log only whole lines, and never the marker plumbing that tells this
                 // application where each command ended.
                 displayBuffer.Append(StripAnsi(text));
-                var pending2 = displayBuffer.ToString();
-                int cut = pending2.LastIndexOf('\n');
-                var complete = cut >= 0 ? pending2.Substring(0, cut + 1) : "";
-                var partial = cut >= 0 ? pending2.Substring(cut + 1) : pending2;
+                var buffered = displayBuffer.ToString();
+                int cut = buffered.LastIndexOf('\n');
+                var complete = cut >= 0 ? buffered.Substring(0, cut + 1) : "";
+                var partial = cut >= 0 ? buffered.Substring(cut + 1) : buffered;
                 // A partial line is held back only if it might be the start of a marker. Otherwise
                 // prompts without a newline, such as sudo's, show up at once.
                 if (partial.IndexOf("__RC", StringComparison.Ordinal) < 0) { complete += partial; partial = ""; }

@@ -34,7 +34,7 @@ public sealed class Installer {
     public void InstallLinux(string debPath, ProvisionSettings settings, bool purgeFirst,
                              CancellationToken ct) {
         session.OpenShell(log);
-        string base_ = Path.GetFileName(debPath);
+        string debName = Path.GetFileName(debPath);
         log.Info("Checking the device architecture");
 
         // Refuse the wrong architecture before copying anything.
@@ -45,29 +45,29 @@ public sealed class Installer {
             throw new InstallException("dpkg is not available on the device - is it Debian based?");
         }
         System.Text.RegularExpressions.Match m =
-            System.Text.RegularExpressions.Regex.Match(base_, "_([^_]+)\\.deb$");
+            System.Text.RegularExpressions.Regex.Match(debName, "_([^_]+)\\.deb$");
         string fileArch = m.Success ? m.Groups[1].Value : null;
         // "all" packages install on any architecture.
         if (fileArch != null && fileArch != "all" && fileArch != archResult.Output) {
             throw new InstallException(string.Format(
                 "{0} is built for {1} but the device is {2}. Build the .deb with --arch {2}.",
-                base_, fileArch, archResult.Output));
+                debName, fileArch, archResult.Output));
         }
-        log.Write(string.Format("  device is {0}, {1} matches\n", archResult.Output, base_));
+        log.Write(string.Format("  device is {0}, {1} matches\n", archResult.Output, debName));
 
         if (purgeFirst) {
             log.Warn("Removing the existing install first, including Logs, Exports and auth.json");
             Sh(Sudo + "dpkg --purge cortex 2>/dev/null || true", ct);
         }
 
-        UploadWithProgress(debPath, "/tmp/" + base_, ct);
+        UploadWithProgress(debPath, "/tmp/" + debName, ct);
 
         // dpkg -i leaves an unconfigured package behind when its dependency
         // check fails, so apt-get -f install finishes the job.
         log.Info("Installing the package (sudo may ask for the device password)");
         // Single-quoted because the file name comes from the local path and may contain spaces or
         // shell characters.
-        string remoteDeb = ShellQuote("/tmp/" + base_);
+        string remoteDeb = ShellQuote("/tmp/" + debName);
         CommandResult r = Sh(Sudo + "env DEBIAN_FRONTEND=noninteractive dpkg -i " + remoteDeb
                              + " || " + Sudo + "env DEBIAN_FRONTEND=noninteractive"
                              + " apt-get -y -f install", ct);

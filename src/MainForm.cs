@@ -1555,7 +1555,7 @@ namespace CortexManager
             bool serverActive = status.Rows.Any(r => r.Component.StartsWith("Cortex server")
                 && (r.State == "active" || r.State == "running"));
             // Only rows with Bad health affect the summary. Rows with Warn health do not.
-            bool anyWarn = status.Rows.Any(r => r.Health == Health.Bad);
+            bool anyBad = status.Rows.Any(r => r.Health == Health.Bad);
 
             // The checks run in order and the first match sets the summary. "Not installed" takes
             // precedence over every other state.
@@ -1564,7 +1564,7 @@ namespace CortexManager
                 lblSummary.Text = "Cortex is not installed on this device";
                 lblSummary.ForeColor = Color.DarkGoldenrod;
             }
-            else if (serverActive && status.WebOnline && !anyWarn)
+            else if (serverActive && status.WebOnline && !anyBad)
             {
                 lblSummary.Text = "Cortex is running and the web interface is reachable";
                 lblSummary.ForeColor = Color.DarkGreen;
