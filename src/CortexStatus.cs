@@ -14,7 +14,7 @@ namespace CortexManager
 
     public sealed class CortexStatus
     {
-        public readonly System.Collections.Generic.List<StatusRow> Rows = new System.Collections.Generic.List<StatusRow>();
+        public readonly List<StatusRow> Rows = new List<StatusRow>();
         public bool Installed;
         public bool WebOnline;
         /// <summary>

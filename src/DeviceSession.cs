@@ -223,7 +223,7 @@ namespace CortexManager
             catch (SshException)
             {
                 // Devices this old speak scp only.
-                using (var scp = new ScpClient(MakeConnectionInfo(), Renci.SshNet.RemotePathTransformation.ShellQuote))
+                using (var scp = new ScpClient(MakeConnectionInfo(), RemotePathTransformation.ShellQuote))
                 {
                     scp.HostKeyReceived += OnHostKey;
                     scp.Connect();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -44,8 +45,7 @@ public sealed class Installer {
         if (!archResult.Ok || archResult.Output.Length == 0) {
             throw new InstallException("dpkg is not available on the device - is it Debian based?");
         }
-        System.Text.RegularExpressions.Match m =
-            System.Text.RegularExpressions.Regex.Match(debName, "_([^_]+)\\.deb$");
+        Match m = Regex.Match(debName, "_([^_]+)\\.deb$");
         string fileArch = m.Success ? m.Groups[1].Value : null;
         // "all" packages install on any architecture.
         if (fileArch != null && fileArch != "all" && fileArch != archResult.Output) {

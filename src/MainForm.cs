@@ -649,7 +649,7 @@ namespace CortexManager
             {
                 // The scan cannot be cancelled. The button stays disabled until the scan completes
                 // or fails.
-                List<FoundHost> hits = await DeviceScanner.ScanAsync(progress, System.Threading.CancellationToken.None);
+                List<FoundHost> hits = await DeviceScanner.ScanAsync(progress, CancellationToken.None);
                 foreach (var hit in hits)
                 {
                     var item = new ListViewItem(new[] { hit.Address, hit.LooksLike, hit.Banner });
@@ -1099,7 +1099,7 @@ namespace CortexManager
                 if (busy) { Warn("Wait for the current operation to finish"); return; }
                 Task.Run(() =>
                 {
-                    try { s.RunStreaming(text, null, this, System.Threading.CancellationToken.None); }
+                    try { s.RunStreaming(text, null, this, CancellationToken.None); }
                     catch (Exception e) { Error(Friendly(e)); }
                 });
             }
@@ -1356,7 +1356,7 @@ namespace CortexManager
                 dlg.Filter = "Cortex bundle (*.json)|*.json|All files (*.*)|*.*";
                 // The suggested name has the form "<device name>-yyyy-MM-dd.cortex.json". The
                 // invariant culture keeps the date digits Western and the separators as dashes.
-                dlg.FileName = suggested + "-" + DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".cortex.json";
+                dlg.FileName = suggested + "-" + DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".cortex.json";
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 try
                 {
