@@ -255,7 +255,7 @@ public sealed class Installer {
         }
         log.Info("Restarting the server so the new settings take effect");
         session.RunStreaming(
-            "schtasks /End /TN \"Cortex Server\" & schtasks /Run /TN \"Cortex Server\"",
+            "schtasks /End /TN \"" + TaskName + "\" & schtasks /Run /TN \"" + TaskName + "\"",
             null, log, ct);
     }
 
@@ -370,7 +370,7 @@ public sealed class Installer {
         List<string> dirs = new List<string>();
         // dir may come from the device; an unusable value is simply skipped by SafeToDelete, along
         // with the derived build path.
-        string[] auto = new string[] { dir, "/opt/cortex", dir + "-build" };
+        string[] auto = new string[] { dir, DeviceSession.DefaultLinuxDir, dir + "-build" };
         foreach (string a in auto) {
             if (SafeToDelete(a) && !dirs.Contains(a)) {
                 dirs.Add(a);
@@ -446,7 +446,7 @@ public sealed class Installer {
         }
         log.Info("Restarting the server so the new settings take effect");
         session.RunStreaming(
-            "schtasks /End /TN \"Cortex Server\" & schtasks /Run /TN \"Cortex Server\"",
+            "schtasks /End /TN \"" + TaskName + "\" & schtasks /Run /TN \"" + TaskName + "\"",
             null, log, ct);
     }
 
@@ -456,7 +456,7 @@ public sealed class Installer {
         // The commands are joined with & so each runs even if an earlier one fails, e.g. when the
         // task is already gone.
         session.RunStreaming(
-            "schtasks /End /TN \"Cortex Server\" & schtasks /Delete /F /TN \"Cortex Server\" & "
+            "schtasks /End /TN \"" + TaskName + "\" & schtasks /Delete /F /TN \"" + TaskName + "\" & "
             + "netsh advfirewall firewall delete rule name=\"Cortex Server\"",
             null, log, ct);
         // Without purge, only the program files and bundled folders go, so Logs, Exports and
